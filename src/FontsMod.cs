@@ -5,6 +5,8 @@ using System.Linq;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo( typeof( ValneTra.Fonts.FontsMod ), "POG Fonts", ValneTra.Fonts.FontsMod.VERSION, "fontsmith" )]
+
 namespace ValneTra.Fonts;
 
 /// <summary>
