@@ -96,7 +96,7 @@ namespace MelonLoader
         }
 
         /// <summary>Writes this section's entries into the file, keeping the rest of the file.</summary>
-        public void SaveToFile( bool printmsg = true )
+        public void SaveToFile( bool printmsg )
         {
             var file = MelonPreferences.ReadFile();
             var section = file.TryGetValue( _identifier, out var existing ) && existing is TomlTable table ? table : new TomlTable();

@@ -134,7 +134,7 @@ namespace Il2CppTMPro
         public TMP_FontAsset?[] drawnBy { get; private set; } = Array.Empty<TMP_FontAsset?>();
 
         /// <summary>Looks every character of the text up, with fallbacks.</summary>
-        public void ForceMeshUpdate( bool ignoreActiveState = false, bool forceTextReparsing = false )
+        public void ForceMeshUpdate( bool ignoreActiveState, bool forceTextReparsing )
         {
             var isAlternative = false;
             drawnBy = text.Select( c => font == null ? null
