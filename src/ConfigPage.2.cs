@@ -17,12 +17,11 @@ internal static class ConfigPage
         var entries = new List<ConfigEntry>();
         foreach ( var slot in slots )
         {
-            var s = slot;
-            var options = s.OptionNames();
+            var options = slot.OptionNames();
             // An unknown selection shows as index 0 (Vanilla). An out-of-range index is clamped.
-            entries.Add( new OptionsSliderEntry( s.Label,
-                () => Math.Max( 0, Array.IndexOf( options, selected( s ) ) ),
-                i => select( s, options[Math.Clamp( i, 0, options.Length - 1 )] ),
+            entries.Add( new OptionsSliderEntry( slot.Label,
+                () => Math.Max( 0, Array.IndexOf( options, selected( slot ) ) ),
+                i => select( slot, options[Math.Clamp( i, 0, options.Length - 1 )] ),
                 options ) );
         }
 

@@ -52,7 +52,7 @@ public class FontsMod : MelonMod
         _settings = new FontSettings();
         try
         {
-            ConfigPage.Register( _slots, _settings.Selected, (slot, name) => _settings.Select( slot!, name ) );
+            ConfigPage.Register( _slots, _settings.Selected, (slot, name) => _settings.Select( slot, name ) );
         }
         catch ( Exception e ) when ( e is FileNotFoundException or TypeLoadException or MissingMethodException )
         {
